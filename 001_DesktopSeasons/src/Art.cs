@@ -49,10 +49,10 @@ public static class Art
     /// </summary>
     public static void Sprite(DrawingContext c,string name,Rect rect,bool trim=false,bool fit=false){var b=Image(name,trim);if(fit){double scale=Math.Min(rect.Width/b.PixelWidth,rect.Height/b.PixelHeight),w=b.PixelWidth*scale,h=b.PixelHeight*scale;rect=new Rect(rect.X+(rect.Width-w)/2,rect.Bottom-h,w,h);}c.DrawImage(b,rect);}
     /// <summary>
-    /// index must be 0 to 3. Snow returns the artwork unchanged and uncached here. Any mode other
+    /// index must be 0 to 3. Winter returns the artwork unchanged and uncached here. Any mode other
     /// than Rain or Fall uses the last palette. The cache key looks like "2Rain".
     /// </summary>
-    public static BitmapSource Actor(int index,Mode mode){string k=index+mode.ToString();if(actors.TryGetValue(k,out var r))return r;var src=Image(new[]{"ElfRed","ElfCream","ElfBlue","ElfGreen"}[index]);if(mode==Mode.Snow)return src;FormatConvertedBitmap f=new(src,PixelFormats.Bgra32,null,0);int stride=f.PixelWidth*4;byte[]p=new byte[stride*f.PixelHeight];f.CopyPixels(p,stride,0);var palette=mode==Mode.Rain?new[]{new[]{223d,181,57},new[]{197d,157,48},new[]{94d,137,151},new[]{202d,175,83}}:mode==Mode.Fall?new[]{new[]{180d,76,37},new[]{115d,106,49},new[]{195d,139,44},new[]{143d,79,44}}:new[]{new[]{214d,110,77},new[]{72d,143,115},new[]{81d,145,185},new[]{176d,147,66}};
+    public static BitmapSource Actor(int index,Mode mode){string k=index+mode.ToString();if(actors.TryGetValue(k,out var r))return r;var src=Image(new[]{"ElfRed","ElfCream","ElfBlue","ElfGreen"}[index]);if(mode==Mode.Winter)return src;FormatConvertedBitmap f=new(src,PixelFormats.Bgra32,null,0);int stride=f.PixelWidth*4;byte[]p=new byte[stride*f.PixelHeight];f.CopyPixels(p,stride,0);var palette=mode==Mode.Rain?new[]{new[]{223d,181,57},new[]{197d,157,48},new[]{94d,137,151},new[]{202d,175,83}}:mode==Mode.Fall?new[]{new[]{180d,76,37},new[]{115d,106,49},new[]{195d,139,44},new[]{143d,79,44}}:new[]{new[]{214d,110,77},new[]{72d,143,115},new[]{81d,145,185},new[]{176d,147,66}};
         // Bytes are stored B,G,R,A, so p[i+2-c] writes red when c is 0. Only bright pixels where
         // one channel clearly dominates take the palette colour, scaled by brightness. For
         // example, a peak of 200 with a palette red of 223 gives 175. Greys, dark pixels and alpha

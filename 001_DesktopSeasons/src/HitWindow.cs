@@ -22,6 +22,7 @@ public sealed class HitWindow(Overlay owner, HitSpec spec) {
   static bool registered;
   bool dragging;
   nint handle;
+  readonly Overlay owner = owner;
   HitSpec spec = spec;
   public string Id => spec.Id;
   public long Handle => handle.ToInt64();

@@ -19,6 +19,16 @@ internal static class Native
     /// </summary>
     private static readonly WndProc hostProcedure = (h, m, w, l) => m == 0x84 ? (nint)(-1) : DefWindowProc(h, m, w, l);
 
+    internal const int GWL_STYLE = -16, GWL_EXSTYLE = -20;
+    internal const uint WS_POPUP = 0x80000000u;
+    internal const uint WS_EX_TOPMOST = 0x00000008u, WS_EX_TOOLWINDOW = 0x00000080u, WS_EX_LAYERED = 0x00080000u, WS_EX_NOACTIVATE = 0x08000000u;
+    internal const uint LWA_ALPHA = 0x2u;
+    internal const uint SWP_NOACTIVATE = 0x0010u, SWP_SHOWWINDOW = 0x0040u;
+    internal const int BLACK_BRUSH = 4;
+    /// <summary>Window messages (WM_*) and the WM_MOUSEACTIVATE answer.</summary>
+    internal const uint MOUSEACTIVATE = 0x0021u, MOUSEMOVE = 0x0200u, LBUTTONDOWN = 0x0201u, LBUTTONUP = 0x0202u;
+    internal const int MA_NOACTIVATE = 3;
+
     internal delegate nint WndProc(nint h, uint msg, nint w, nint l);
     internal delegate bool EnumProc(nint hwnd, nint data);
     internal struct NativePoint
@@ -239,7 +249,7 @@ internal static class Native
         }
         // These are corner-preference values: 1 means do not round and 3 means round small. The
         // default and any failure fall back to 8.
-        if (DwmGetWindowAttribute(handle, 33, out var radius, 4) == 0)
+        if (DwmGetWindowAttribute(handle, 33, out int radius, 4) == 0)
         {
             if (radius == 1) return 0d;
             if (radius == 3) return 4d;
@@ -265,7 +275,7 @@ internal static class Native
         const int extendedFrameBounds = 9;
         // Extended frame bounds leave out the invisible resize borders. GetWindowRect is used when
         // DWM cannot answer.
-        if (DwmGetWindowAttribute(h, extendedFrameBounds, out var r, Marshal.SizeOf<R>()) != 0)
+        if (DwmGetWindowAttribute(h, extendedFrameBounds, out R r, Marshal.SizeOf<R>()) != 0)
         {
             GetWindowRect(h, out r);
         }
@@ -350,7 +360,7 @@ internal static class Native
             // This skips our own windows and cloaked windows, which are visible to Win32 but not
             // drawn.
             if (pid == Environment.ProcessId ||
-                (DwmGetWindowAttribute(h, DWMWA_CLOAKED, out var cloaked, 4) == 0 && cloaked != 0))
+                (DwmGetWindowAttribute(h, DWMWA_CLOAKED, out int cloaked, 4) == 0 && cloaked != 0))
             {
                 return true;
             }

@@ -80,7 +80,7 @@ foreach(var spec in specs)
 {var window=hits.FirstOrDefault(h=>h.Id==spec.Id);
 if(window==null){window=new(this,spec);hits.Add(window);window.Show();}window.Update(spec);}
 }
-public object[] InteractionDiagnostics()=>hits.Select(h=>new{h.Id,handle=h.Handle.ToInt64(),routesInput=h.RoutesInput()}).ToArray();
+public object[] InteractionDiagnostics()=>hits.Select(h=>new{h.Id,handle=h.Handle,routesInput=h.RoutesInput()}).ToArray();
 /// <summary>
 /// The host is destroyed here by hand, and the zeroed handle makes EnsureComposition skip it.
 /// </summary>

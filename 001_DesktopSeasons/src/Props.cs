@@ -271,7 +271,7 @@ public static class Props {
     c.PushTransform(new TranslateTransform(Math.Round(x), Math.Round(ground - 51.5)));
     const double baseline = 51.5;
     var bob = Math.Sin(t * 5.2);
-    Body(c, 1, blower ? Mode.LuxuryMower : Mode.RidingMower, 22, baseline, -Math.Abs(bob) * 0.65, bob * 0.025, bob);
+    Body(c, 1, blower ? Mode.Fall : Mode.Summer, 22, baseline, -Math.Abs(bob) * 0.65, bob * 0.025, bob);
     if (blower) {
       B(c, 34, baseline - 17, 6, 2, ink);
       B(c, 34, baseline - 15, 10, 7, ink);

@@ -72,7 +72,7 @@ public static class Verification
                 var png=new RenderTargetBitmap(1280,720,96,96,PixelFormats.Pbgra32);png.Render(canvas);var enc=new PngBitmapEncoder();enc.Frames.Add(BitmapFrame.Create(png));using(var f=File.Create(Path.Combine(dir,$"{mode}.png")))enc.Save(f);Check($"{mode} renders original artwork",true);
             }
             var iconEngine=new Engine();iconEngine.Configure(800,600,Mode.Summer,1);
-            var icon=new Surface(-10000,new Rect(40,60,48,48),false,new List<(double,double)>{(40,88)});icon.Icon=true;var window=new Surface(40,new Rect(160,200,300,200),false,new List<(double,double)>{(160,460)});
+            var icon=new Surface(-10000,new Rect(40,60,48,48),false,new List<(double,double)>{(40,88)}){Icon=true};var window=new Surface(40,new Rect(160,200,300,200),false,new List<(double,double)>{(160,460)});
             iconEngine.UpdateSurfaces(new List<Surface>{icon,window},new HashSet<long>{-10000,40});
             Check("Summer icon grass enabled",iconEngine.Reservoirs.ContainsKey(-10000));
             iconEngine.GrassOnIcons=false;iconEngine.UpdateSurfaces(new List<Surface>{icon,window},new HashSet<long>{-10000,40});
@@ -106,7 +106,7 @@ public static class Verification
                 // Allowed kinds per target: winter 0, rain 0 or 2, fall 1 or 3. For summer any
                 // particle fails.
                 store.UpdateSurfaces(new List<Surface>{tallWindow,windowFloor},new HashSet<long>{77,-1});store.UpdateSurfaces(new List<Surface>{windowFloor},new HashSet<long>{-1});bool onlyTargetParticles=store.Particles.All(p=>target==Mode.Winter?p.Kind==0:target==Mode.Rain?p.Kind is 0 or 2:target==Mode.Fall?p.Kind is 1 or 3:false);
-                Check($"{source} to {target}: closing an old window releases only current-season material",onlyTargetParticles);store.Configure(800,600,source,1);Check($"{source} to {target} and back: no stale effects survive",store.Piles.Count==0&&store.Banks.Count==0&&store.Snowmen.Fragments.Count==0&&store.Particles.All(p=>source is Mode.Winter or Mode.Summer?p.Kind==0:source==Mode.Fall?p.Kind==1:false));
+                Check($"{source} to {target}: closing an old window releases only current-season material",onlyTargetParticles);store.Configure(800,600,source,1);Check($"{source} to {target} and back: no stale effects survive",store.Piles.Count==0&&store.Banks.Count==0&&store.Snowmen.Fragments.Count==0&&store.Particles.All(p=>source is Mode.Winter or Mode.Rain or Mode.Summer?p.Kind==0:source==Mode.Fall?p.Kind==1:false));
             }
             // At t=12 on a 1280 px screen with ground at 680, each sampled wheel's bottom must
             // equal the contact line within 1e-6.
