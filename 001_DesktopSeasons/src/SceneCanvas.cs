@@ -136,7 +136,7 @@ public sealed class SceneCanvas : FrameworkElement
             {
                 // Bake area starts 42 px above the surface top, is at most 96 px tall and is
                 // clipped to the screen. Width is at least 1.
-                var bounds = new Rect(Math.Max(0, surface.X), Math.Max(0, surface.Y - 42), Math.Max(1, Math.Min(E.Width, surface.End) - Math.Max(0, surface.X)), Math.Min(96, E.Height - Math.Max(0, surface.Y - 42)));
+                var bounds = new Rect(Math.Max(0, surface.X), Math.Max(0, surface.Y - 42), Math.Max(1, Math.Min(E.Width, surface.End) - Math.Max(0, surface.X)), Math.Max(0, Math.Min(96, E.Height - Math.Max(0, surface.Y - 42))));
                 // A surface at or below the screen bottom is skipped entirely, including any
                 // cached image.
                 if (bounds.Height <= 0) continue;
@@ -180,7 +180,7 @@ public sealed class SceneCanvas : FrameworkElement
                 {
                     // Clip is 2 px above and 4 px taller than the bake area, leaving margin for a
                     // surface that moved slightly.
-                    c.PushClip(new RectangleGeometry(new Rect(clipLeft, Math.Max(0, surface.Y - 44), Math.Max(.01, clipRight - clipLeft), Math.Min(100, E.Height - Math.Max(0, surface.Y - 44)))));
+                    c.PushClip(new RectangleGeometry(new Rect(clipLeft, Math.Max(0, surface.Y - 44), Math.Max(.01, clipRight - clipLeft), Math.Max(0, Math.Min(100, E.Height - Math.Max(0, surface.Y - 44))))));
                     // Shear x' = x + k(y - surface.Y), so the grass base stays put while the tips
                     // sway. With k = .08, a point 10 px above the base shifts by 0.8 px.
                     if (E.Mode == Mode.Summer) c.PushTransform(new MatrixTransform(new Matrix(1, 0, Math.Sin(E.Time * 1.3) * .08, 1, -surface.Y * Math.Sin(E.Time * 1.3) * .08, 0)));
