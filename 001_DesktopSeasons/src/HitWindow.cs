@@ -139,8 +139,8 @@ public sealed class HitWindow(Overlay owner, HitSpec spec) {
     // without a release.
     if (dragging) {
       spec.Released?.Invoke();
-      Native.ReleaseCapture();
       dragging = false;
+      Native.ReleaseCapture();
     }
     _ = windows.Remove(handle);
     _ = Native.DestroyWindow(handle);
