@@ -91,7 +91,7 @@ public static class Art
             string[]mask=leafShapes[kind%3];
             // Rows are centred horizontally and row 3 sits on y 0. In the masks, '.' is empty, 'h'
             // is the base colour, 'l' is lighter and the rest are darker.
-            DrawingGroup g=new();using(DrawingContext dc=g.Open())for(int py=0;py<mask.Length;py++)for(int px=0;px<mask[py].Length;px++){char ch=mask[py][px];if(ch=='.'){continue;}double left=px-mask[0].Length/2.0,top=py-3,width=1,height=1;uint color=ch switch{'l'=>Shade(.72,64),'h'=>baseColor,_=>Shade(.72,0)};Box(dc,left,top,width,height,color);}
+            DrawingGroup g=new();using(DrawingContext dc=g.Open())for(int py=0;py<mask.Length;py++)for(int px=0;px<mask[py].Length;px++){char ch=mask[py][px];if(ch=='.'){continue;}double left=px-mask[0].Length/2,top=py-3,width=1,height=1;uint color=ch switch{'l'=>Shade(.72,64),'h'=>baseColor,_=>Shade(.72,0)};Box(dc,left,top,width,height,color);}
             // The 6,6 offset puts the leaf centre at the middle of the 12x14 bitmap. The draw rect
             // at -6,-6 puts it back on the origin so rotation pivots there.
             g.Freeze();var v=new DrawingVisual();using(var c2=v.RenderOpen()){c2.PushTransform(new TranslateTransform(6,6));c2.DrawDrawing(g);c2.Pop();}
