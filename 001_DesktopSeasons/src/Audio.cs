@@ -154,8 +154,8 @@ public sealed class Audio : IDisposable
     {
         var (left, right) = Samples(mode, rumble);
         // Writing to a temp file and moving it means File.Exists never sees a half-written cache
-        // file.
-        var tmp = file + ".tmp";
+        // file. Each write has its own temp file, so two tasks making the same mode do not collide.
+        var tmp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
         using (var w = new BinaryWriter(File.Create(tmp)))
         {
             var data = left.Length * 4;
