@@ -318,10 +318,10 @@ public sealed class Engine {
                 foreach (var s in (new[] { 0, 2, 3, 5 }.Contains(TreeCount % 8) ? Surfaces.OrderByDescending(s => s.Floor).ToList() : Surfaces)
                     .Where(s => !s.Circle && !s.Icon && s.Y > 88 && s.Width >= 156)) {
                     if (!Reservoirs.TryGetValue(s.Id, out var reservoir) || reservoir.Snow.Max() < 2.15) continue;
-                    var ex = s.Exposed.OrderByDescending(e => e.Item2 - e.Item1).FirstOrDefault(e => e.Item2 - e.Item1 >= 78);
+                    var ex = s.Exposed.OrderByDescending(e => e.End - e.Start).FirstOrDefault(e => e.End - e.Start >= 78);
                     // With no run of 78 px or more, FirstOrDefault gives (0, 0), which fails here.
-                    if (ex.Item2 - ex.Item1 < 78) continue;
-                    var by = ex.Item1 + (ex.Item2 - ex.Item1) * .26;
+                    if (ex.End - ex.Start < 78) continue;
+                    var by = ex.Start + (ex.End - ex.Start) * .26;
                     // A tree sits 26% into the widest exposed run; every fourth tree has its flag
                     // false.
                     Tree = new(s.Id, (by - s.X) / s.Width, Time, TreeCount++ % 4 != 3);
@@ -338,7 +338,7 @@ public sealed class Engine {
         nextPile = Time + 7;
         // The floor may hold several piles, any other surface only one.
         var candidates = Surfaces.Where(s => (s.Floor || !Piles.Any(p => p.Surface == s.Id)) &&
-            s.Exposed.Any(e => e.Item2 - e.Item1 > 110)).ToList();
+            s.Exposed.Any(e => e.End - e.Start > 110)).ToList();
         if (candidates.Count == 0) return;
         var floor = candidates.FirstOrDefault(s => s.Floor);
         var others = candidates.Where(s => !s.Floor).ToList();
