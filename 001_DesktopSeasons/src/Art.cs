@@ -91,7 +91,7 @@ public static class Art
             string[]mask=leafShapes[kind%3];
             // Rows are centred horizontally and row 3 sits on y 0. In the masks, '.' is empty, 'h'
             // is the base colour, 'l' is lighter and the rest are darker.
-            DrawingGroup g=new();using(DrawingContext dc=g.Open())for(int py=0;py<mask.Length;py++)for(int px=0;px<mask[py].Length;px++){char ch=mask[py][px];if(ch=='.'){continue;}double left=px-mask[0].Length/2,top=py-3,width=1,height=1;uint color=ch switch{'l'=>Shade(.72,64),'h'=>baseColor,_=>Shade(.72,0)};Box(dc,left,top,width,height,color);}
+            DrawingGroup g=new();using(DrawingContext dc=g.Open())for(int py=0;py<mask.Length;py++)for(int px=0;px<mask[py].Length;px++){char ch=mask[py][px];if(ch=='.'){continue;}double left=px-mask[0].Length/2,top=py-3;uint color=ch switch{'l'=>Shade(.72,64),'h'=>baseColor,_=>Shade(.72,0)};Box(dc,left,top,1,1,color);}
             // The 6,6 offset puts the leaf centre at the middle of the 12x14 bitmap. The draw rect
             // at -6,-6 puts it back on the origin so rotation pivots there.
             g.Freeze();var v=new DrawingVisual();using(var c2=v.RenderOpen()){c2.PushTransform(new TranslateTransform(6,6));c2.DrawDrawing(g);c2.Pop();}
@@ -111,13 +111,13 @@ public static class Art
     /// example, radii 10,8,6 on ground 100 give centres 90, 74 and 62.
     /// </summary>
     public static void Snowman(DrawingContext c,SnowFigure figure,double ground)
-    {double[]radii=figure.Radii;double gy=ground;List<double>centers=[];foreach(double radius in radii){centers.Add(gy-radius);gy-=2*radius-2;}double centerX=figure.X,belowTop=centers[1],middleR=radii[1],bottomR=radii[2],torsoY=centers[2],collarY=belowTop-middleR+2.5;
+    {double[]radii=figure.Radii;double gy=ground;List<double>centers=[];foreach(double radius in radii){centers.Add(gy-radius);gy-=2*radius-2;}double centerX=figure.X,middleY=centers[1],middleR=radii[1],headR=radii[2],headY=centers[2],collarY=middleY-middleR+2.5;
         // Arms are drawn before the balls so the balls cover their roots.
-        foreach(double side in(double[])[-1,1]){Line(c,centerX+side*middleR*.7,belowTop,centerX+side*(middleR+8),belowTop-7,0x80513f,1.6);Line(c,centerX+side*(middleR+8),belowTop-7,centerX+side*(middleR+11),belowTop-11,0x80513f,1.6);}
+        foreach(double side in(double[])[-1,1]){Line(c,centerX+side*middleR*.7,middleY,centerX+side*(middleR+8),middleY-7,0x80513f,1.6);Line(c,centerX+side*(middleR+8),middleY-7,centerX+side*(middleR+11),middleY-11,0x80513f,1.6);}
         for(int i=0;i<3;i++)Ball(c,new(centerX,centers[i]),radii[i],i*.4);
-        c.DrawRoundedRectangle(Color(0xce3b4c),null,new Rect(centerX-bottomR*.89,collarY-1.2,bottomR*1.8,3.6),1.6,1.6);c.DrawRoundedRectangle(Color(0x7e243d),null,new Rect(centerX+bottomR*.3,collarY+.6,2.65,7),1.1,1.1);
-        foreach(double side in(double[])[-1,1]){Oval(c,centerX+side*bottomR*.32-.85,torsoY-bottomR*.19,1.7,1.7,0x24303b);Oval(c,centerX+side*bottomR*.56-1.2,torsoY+bottomR*.12,2.4,1.45,0xe89c9e);}
-        Shape(c,[new(centerX-.9,torsoY+.1),new(centerX+bottomR*.49,torsoY+1.65),new(centerX-.9,torsoY+2.45)],0xf18c46);for(int i=0;i<3;i++){Oval(c,centerX+(i-1)*bottomR*.23-.48,torsoY+bottomR*(i==1?.45:.39),.96,.96,0x24303b);Oval(c,centerX-.85,belowTop+(i-1)*middleR*.26,1.7,1.75,0x24303b);}}
+        c.DrawRoundedRectangle(Color(0xce3b4c),null,new Rect(centerX-headR*.89,collarY-1.2,headR*1.8,3.6),1.6,1.6);c.DrawRoundedRectangle(Color(0x7e243d),null,new Rect(centerX+headR*.3,collarY+.6,2.65,7),1.1,1.1);
+        foreach(double side in(double[])[-1,1]){Oval(c,centerX+side*headR*.32-.85,headY-headR*.19,1.7,1.7,0x24303b);Oval(c,centerX+side*headR*.56-1.2,headY+headR*.12,2.4,1.45,0xe89c9e);}
+        Shape(c,[new(centerX-.9,headY+.1),new(centerX+headR*.49,headY+1.65),new(centerX-.9,headY+2.45)],0xf18c46);for(int i=0;i<3;i++){Oval(c,centerX+(i-1)*headR*.23-.48,headY+headR*(i==1?.45:.39),.96,.96,0x24303b);Oval(c,centerX-.85,middleY+(i-1)*middleR*.26,1.7,1.75,0x24303b);}}
     public static void Boat(DrawingContext c,double x,double y)
     {c.PushTransform(new TranslateTransform(Math.Round(x),Math.Round(y)));for(int i=0;i<8;i++)Box(c,i,i-8,100-i*2,1,i<3?0xe0d5b5u:0x526d78u);Box(c,9,-10,81,2,0xa58959);Box(c,45,-70,2,60,0x9d9474);for(int i=0;i<53;i++){double w=i*.7;Box(c,44-w,-67+i,w,1,0xdcdcc2);Box(c,48,-65+i,i*.51,1,0xbac9c5);}PixelLine(c,44,-65,8,-13,0xf0e9d1);PixelLine(c,48,-65,76,-13,0xe8e2ca);Box(c,47,-72,13,3,0xbc715c);Box(c,22,-17,15,7,0x8b7653);c.Pop();}
     public static void Buoy(DrawingContext c,double x,double y,bool eagle)
