@@ -21,7 +21,7 @@ internal static class Native
 
     internal const int GWL_STYLE = -16, GWL_EXSTYLE = -20;
     internal const uint WS_POPUP = 0x80000000u;
-    internal const uint WS_EX_TOPMOST = 0x00000008u, WS_EX_TOOLWINDOW = 0x00000080u, WS_EX_LAYERED = 0x00080000u, WS_EX_NOACTIVATE = 0x08000000u;
+    internal const uint WS_EX_TOPMOST = 0x00000008u, WS_EX_TRANSPARENT = 0x00000020u, WS_EX_TOOLWINDOW = 0x00000080u, WS_EX_LAYERED = 0x00080000u, WS_EX_NOACTIVATE = 0x08000000u;
     internal const uint LWA_ALPHA = 0x2u;
     internal const uint SWP_NOACTIVATE = 0x0010u, SWP_SHOWWINDOW = 0x0040u;
     internal const int BLACK_BRUSH = 4;
@@ -39,14 +39,14 @@ internal static class Native
     {
         public int Left, Right, Top, Bottom;
     }
-    internal struct R
+    internal struct NativeRect
     {
-        public int L, T, Ri, B;
+        public int Left, Top, Right, Bottom;
 
         /// <summary>
         /// Sizes are clamped to zero because a WPF Rect rejects a negative width or height.
         /// </summary>
-        public Rect Rect => new(L, T, Math.Max(0, Ri - L), Math.Max(0, B - T));
+        public Rect Rect => new(Left, Top, Math.Max(0, Right - Left), Math.Max(0, Bottom - Top));
     }
     /// <summary>
     /// The field order must match WNDCLASSEXW, and the strings marshal as wide pointers.
@@ -124,10 +124,10 @@ internal static class Native
     internal static extern nint FindWindowEx(nint parent, nint after, string cls, string? title);
 
     [DllImport("user32.dll")]
-    internal static extern bool GetWindowRect(nint h, out R r);
+    internal static extern bool GetWindowRect(nint h, out NativeRect r);
 
     [DllImport("dwmapi.dll")]
-    internal static extern int DwmGetWindowAttribute(nint h, int attr, out R r, int size);
+    internal static extern int DwmGetWindowAttribute(nint h, int attr, out NativeRect r, int size);
 
     [DllImport("dwmapi.dll")]
     internal static extern int DwmGetWindowAttribute(nint h, int attr, out int r, int size);
@@ -182,19 +182,9 @@ internal static class Native
     /// </summary>
     internal static nint CreateHost(nint child, Rect bounds)
     {
-        const int GWL_STYLE = -16;
-        const uint WS_POPUP = 0x80000000u;
         const uint WS_VISIBLE = 0x10000000u;
         const long WS_CHILD = 0x40000000L;
-        const uint exTopmost = 0x00000008u;
-        const uint exTransparent = 0x00000020u;
-        const uint exToolWindow = 0x00000080u;
-        const uint WS_EX_LAYERED = 0x00080000u;
-        const uint exNoActivate = 0x08000000u;
-        const uint LWA_ALPHA = 0x2u;
         const uint SWP_NOZORDER = 0x0004u;
-        const uint SWP_NOACTIVATE = 0x0010u;
-        const uint SWP_SHOWWINDOW = 0x0040u;
         var module = GetModuleHandle(null);
         // The class is registered once per process, and every later host reuses it.
         if (!hostRegistered)
@@ -208,7 +198,7 @@ internal static class Native
             hostRegistered = true;
         }
         // The host is topmost, click-through, kept off the taskbar, never activated and layered.
-        var host = CreateWindowEx(exTopmost | exTransparent | exToolWindow | exNoActivate | WS_EX_LAYERED, "DesktopSeasonsCompositionHost", "Desktop Seasons visual host",
+        var host = CreateWindowEx(WS_EX_TOPMOST | WS_EX_TRANSPARENT | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE | WS_EX_LAYERED, "DesktopSeasonsCompositionHost", "Desktop Seasons visual host",
             WS_POPUP | WS_VISIBLE, (int)bounds.X, (int)bounds.Y, (int)bounds.Width, (int)bounds.Height, nint.Zero, nint.Zero, module, nint.Zero);
         if (host == nint.Zero)
         {
@@ -268,14 +258,14 @@ internal static class Native
     /// This set is rebuilt on every Windows() call and holds dialogs and owned windows, which are
     /// still listed.
     /// </summary>
-    internal static readonly System.Collections.Generic.HashSet<long> NonCollecting = [];
+    internal static readonly HashSet<long> NonCollecting = [];
 
     internal static Rect Frame(nint h)
     {
         const int extendedFrameBounds = 9;
         // Extended frame bounds leave out the invisible resize borders. GetWindowRect is used when
         // DWM cannot answer.
-        if (DwmGetWindowAttribute(h, extendedFrameBounds, out R r, Marshal.SizeOf<R>()) != 0)
+        if (DwmGetWindowAttribute(h, extendedFrameBounds, out NativeRect r, Marshal.SizeOf<NativeRect>()) != 0)
         {
             GetWindowRect(h, out r);
         }
@@ -290,9 +280,6 @@ internal static class Native
     /// </summary>
     internal static bool IgnoresOverlay(long ex, bool layeredAttributes, uint flags, byte alpha)
     {
-        const long WS_EX_TRANSPARENT = 0x00000020L;
-        const long WS_EX_LAYERED = 0x00080000L;
-        const uint LWA_ALPHA = 0x2u;
         // An alpha below 38 is under about 15% opacity. The alpha counts only when the layered
         // attributes were read.
         return (ex & WS_EX_TRANSPARENT) != 0 ||
@@ -328,8 +315,6 @@ internal static class Native
     /// </summary>
     internal static List<(long id, Rect frame)> Windows()
     {
-        const int GWL_EXSTYLE = -20;
-        const long WS_EX_LAYERED = 0x00080000L;
         const int DWMWA_CLOAKED = 14;
         const uint GW_OWNER = 4u;
         NonCollecting.Clear();
@@ -364,10 +349,10 @@ internal static class Native
             {
                 return true;
             }
-            var overlayClass = Class(h);
+            var className = Class(h);
             // Explorer's surface, system controls, and proximity ToolTip widgets are not
             // user application chrome.
-            if (overlayClass is "Progman" or "WorkerW" or "Shell_TrayWnd" or "Shell_SecondaryTrayWnd" or "tooltips_class32")
+            if (className is "Progman" or "WorkerW" or "Shell_TrayWnd" or "Shell_SecondaryTrayWnd" or "tooltips_class32")
             {
                 return true;
             }
@@ -380,7 +365,7 @@ internal static class Native
                 return true;
             }
             // Dialogs and owned windows remain surfaces and are only marked.
-            if (overlayClass == "#32770" || GetWindow(h, GW_OWNER) != nint.Zero)
+            if (className == "#32770" || GetWindow(h, GW_OWNER) != nint.Zero)
             {
                 NonCollecting.Add(h.ToInt64());
             }
