@@ -113,9 +113,9 @@ public sealed class HitWindow(Overlay owner, HitSpec spec) {
   public void Update(HitSpec value) {
     // This is true when the rectangle is unchanged. Repositioning is then skipped, but only if the
     // window is already visible.
-    var moved = spec.Rect == value.Rect;
+    var unchanged = spec.Rect == value.Rect;
     spec = value;
-    if (handle == nint.Zero || moved && Native.IsWindowVisible(handle)) {
+    if (handle == nint.Zero || unchanged && Native.IsWindowVisible(handle)) {
       return;
     }
     var r = spec.Rect;

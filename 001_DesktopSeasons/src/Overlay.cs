@@ -26,7 +26,7 @@ SourceInitialized+=delegate
 Handle=new WindowInteropHelper(this).Handle;
 // Adds click-through, no-activate and tool-window extended styles to the existing ones, keeping
 // the styles WPF set.
-Native.SetLong(Handle,-20,new IntPtr(Native.GetLong(Handle,-20).ToInt64()|32|0x08000000|128));
+Native.SetLong(Handle,Native.GWL_EXSTYLE,new IntPtr(Native.GetLong(Handle,Native.GWL_EXSTYLE).ToInt64()|Native.WS_EX_TRANSPARENT|Native.WS_EX_NOACTIVATE|Native.WS_EX_TOOLWINDOW));
 Native.EnableGlass(Handle);
 };
 }
@@ -34,7 +34,7 @@ public void EnsureComposition()
 {
 // The host is always kept topmost without activation, and shown only while playing and not
 // fullscreen; otherwise it is hidden.
-if(Host!=IntPtr.Zero)Native.SetWindowPos(Host,new(-1),(int)Monitor.X,(int)Monitor.Y,(int)Monitor.Width,(int)Monitor.Height,0x0010|(App.Playing&&!Fullscreen?0x0040u:0x0080u));
+if(Host!=IntPtr.Zero)Native.SetWindowPos(Host,new(-1),(int)Monitor.X,(int)Monitor.Y,(int)Monitor.Width,(int)Monitor.Height,Native.SWP_NOACTIVATE|(App.Playing&&!Fullscreen?Native.SWP_SHOWWINDOW:0x0080u));
 }
 public void Place()
 {
@@ -42,7 +42,7 @@ EnsureComposition();
 // Win32 takes physical pixels and WPF takes DIPs. At 144 DPI the scale is 1.5, so a 1920-pixel
 // monitor is 1280 wide.
 Scale=Math.Max(1,Native.GetDpiForWindow(Handle)/96.0);Left=Monitor.X/Scale;Top=Monitor.Y/Scale;Width=Monitor.Width/Scale;Height=Monitor.Height/Scale;
-Native.SetWindowPos(Handle,new(-1),(int)Monitor.X,(int)Monitor.Y,(int)Monitor.Width,(int)Monitor.Height,0x0050);
+Native.SetWindowPos(Handle,new(-1),(int)Monitor.X,(int)Monitor.Y,(int)Monitor.Width,(int)Monitor.Height,Native.SWP_NOACTIVATE|Native.SWP_SHOWWINDOW);
 // The host is created once and kept across later placements.
 if(Host==IntPtr.Zero)Host=Native.CreateHost(Handle,Monitor);
 // Ground is the work-area bottom in DIPs. With the monitor top at 0, a work bottom of 1040 and
