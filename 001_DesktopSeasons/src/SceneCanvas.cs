@@ -98,7 +98,7 @@ public sealed class SceneCanvas : FrameworkElement
             int o = (y * 32 + x) * 4;
             // Pbgra32 is premultiplied, so every color byte is scaled from the alpha byte and
             // stays at or below it.
-            pixels[o] = (byte)(value * 1.0); pixels[o + 1] = (byte)(value * .98); pixels[o + 2] = (byte)(value * .96); pixels[o + 3] = value;
+            pixels[o] = value; pixels[o + 1] = (byte)(value * .98); pixels[o + 2] = (byte)(value * .96); pixels[o + 3] = value;
         }
         // Stride 128 = 32 px × 4 bytes. Freezing lets the static cache share the image across
         // canvases.
@@ -124,7 +124,7 @@ public sealed class SceneCanvas : FrameworkElement
             bool changed = cache.Surface == null || cache.Mode != E.Mode || cache.Surface.Frame != surface.Frame || cache.Surface.CornerRadius != surface.CornerRadius || !cache.Surface.Exposed.SequenceEqual(surface.Exposed);
             double signature = E.Mode == Mode.Winter ? collector.Snow.Sum() : 0;
             // Minimum seconds between throttled rebakes in each mode.
-            double relevant = E.Mode switch { Mode.Winter => .18, Mode.Rain => 1 / 45.0, Mode.Fall => .5, Mode.Summer => .12, _ => 1 / 45.0 };
+            double interval = E.Mode switch { Mode.Winter => .18, Mode.Rain => 1 / 45.0, Mode.Fall => .5, Mode.Summer => .12, _ => 1 / 45.0 };
             // Rain always counts as receiving. The other modes rebake only when the collected
             // amount moved past a threshold, or, for summer floors, when the cut count changed.
             bool receiving = E.Mode == Mode.Rain || (E.Mode == Mode.Winter && Math.Abs(signature - cache.Signature) > .025) || (E.Mode == Mode.Fall && Math.Abs(collector.Depth - cache.Depth) > .05) || (E.Mode == Mode.Summer && (Math.Abs(collector.Depth - cache.Depth) > .4 || (surface.Floor && E.Cuts.Count != cache.Cuts)));
@@ -132,7 +132,7 @@ public sealed class SceneCanvas : FrameworkElement
             // changed, or a throttled refresh is due (new material or no image, the mode's
             // interval has passed and under 2 ms of this pass was spent), or E.Time went
             // backwards. A change rebakes even past the 2 ms budget.
-            if (cache.Pending == null && (changed || (receiving || cache.Image == null) && E.Time - cache.Time >= relevant && work.Elapsed.TotalMilliseconds < 2 || E.Time < cache.Time))
+            if (cache.Pending == null && (changed || (receiving || cache.Image == null) && E.Time - cache.Time >= interval && work.Elapsed.TotalMilliseconds < 2 || E.Time < cache.Time))
             {
                 // Bake area starts 42 px above the surface top, is at most 96 px tall and is
                 // clipped to the screen. Width is at least 1.
@@ -306,9 +306,9 @@ public sealed class SceneCanvas : FrameworkElement
         if (E.Mode == Mode.Rain)
         {
             // Banner quote changes every 900 s.
-            if (E.Clock.Age(45, 900, 18, E.Clock.Feature) is { } blimp) Art.Plane(c, width + 12 - blimp / 18 * (width + 410), ground - E.Height * .72 - 65 + Math.Sin(blimp) * 5, t, Quotes[(int)(t / 900) % Quotes.Length]);
+            if (E.Clock.Age(45, 900, 18, E.Clock.Feature) is { } flight) Art.Plane(c, width + 12 - flight / 18 * (width + 410), ground - E.Height * .72 - 65 + Math.Sin(flight) * 5, t, Quotes[(int)(t / 900) % Quotes.Length]);
             // Flicker for .48 s: cos² pulses under a linear fade.
-            if (E.Clock.Age(180, 180, 120, E.Clock.Lightning) is { } flash && flash < .48) { double art = Math.Pow(Math.Cos(flash * 29), 2) * Math.Max(0, 1 - flash / .48), h = Math.Max(40, E.Height - 64), xx = 144 + Math.Sin(t * .52 + 2.1) * 13; var image = Art.Image("Lightning", true); double aspect = (double)image.PixelWidth / image.PixelHeight; c.PushOpacity(art); Art.Sprite(c, "Lightning", new(xx - h * aspect / 2, ground - 64 - h, h * aspect, h), true, false); c.Pop(); }
+            if (E.Clock.Age(180, 180, 120, E.Clock.Lightning) is { } flash && flash < .48) { double flicker = Math.Pow(Math.Cos(flash * 29), 2) * Math.Max(0, 1 - flash / .48), h = Math.Max(40, E.Height - 64), xx = 144 + Math.Sin(t * .52 + 2.1) * 13; var image = Art.Image("Lightning", true); double aspect = (double)image.PixelWidth / image.PixelHeight; c.PushOpacity(flicker); Art.Sprite(c, "Lightning", new(xx - h * aspect / 2, ground - 64 - h, h * aspect, h), true, false); c.Pop(); }
             for (int boat = 0; boat < 2; boat++) { double age = (t + boat * 16) % 53; if (age >= 28) continue; double water = E.Reservoirs.TryGetValue(-1, out var res) ? res.Depth : 0; c.PushOpacity(Math.Clamp(Math.Min(age / 1.3, (28 - age) / 2), 0, 1)); Art.Buoy(c, width * (boat == 0 ? .47 : .79), ground - water + 1 + Math.Sin(t * 1.6 + boat * 2), boat == 1); c.Pop(); }
             // Clipped at the waterline so the hull shows only above water. It rises 15 px over 4 s
             // and sinks over the last 4 s.
@@ -318,16 +318,15 @@ public sealed class SceneCanvas : FrameworkElement
         {
             // Fades out over the last 3 s of the 39 s event.
             if (!E.Clock.HouseDismissed) { var house = HouseRect(E); var dip = E.Clock.Age(48, 150, 39, E.Clock.Feature); c.PushOpacity(dip is { } settle ? Math.Clamp((39 - settle) / 3, 0, 1) : 1); Props.House(c, house, dip is { } rising ? Math.Min(1, rising / 3) : 0); c.Pop(); }
-            double duck = (t + 5) % 48; if (duck < 28) { c.PushOpacity(Math.Clamp(Math.Min(duck, (28 - duck) / 2), 0, 1)); Props.Flamingo(c, width * .77, ground - .5); c.Pop(); }
+            double flamingo = (t + 5) % 48; if (flamingo < 28) { c.PushOpacity(Math.Clamp(Math.Min(flamingo, (28 - flamingo) / 2), 0, 1)); Props.Flamingo(c, width * .77, ground - .5); c.Pop(); }
             double spray = t % 37; if (spray < 23) { c.PushOpacity(Math.Clamp(Math.Min(spray, (23 - spray) / 2), 0, 1)); Props.Sprinkler(c, width * .36, ground - .5, t); c.Pop(); }
-            for (int drop = 0; drop < 3; drop++) { double age = (t + drop * 1.7) % 5.1; if (age <= 1.05 || age >= 3.1) continue; double unit = (age - 1.05) / 2.05, start = drop == 2 ? -1 : 1, x = new[] { 52d, 134, 216 }[drop] + start * unit * width, y = ground - 10 - 14 - Math.Sin(unit * Math.PI) * 110; Art.Oval(c, x - 1.5, y - 1.5, 3, 3, 0xfff8e8, 1); }
+            for (int ball = 0; ball < 3; ball++) { double age = (t + ball * 1.7) % 5.1; if (age <= 1.05 || age >= 3.1) continue; double unit = (age - 1.05) / 2.05, direction = ball == 2 ? -1 : 1, x = new[] { 52d, 134, 216 }[ball] + direction * unit * width, y = ground - 10 - 14 - Math.Sin(unit * Math.PI) * 110; Art.Oval(c, x - 1.5, y - 1.5, 3, 3, 0xfff8e8, 1); }
         }
         // Duration is the time to cross the screen plus scene width and a 50 px margin. At width
         // 1920 in summer it is 2066 / 39 ≈ 53 s, and the period is max(78, 69) = 78 s.
         double sceneWidth = E.Mode == Mode.Rain ? 168 : 96, speed = E.Mode == Mode.Rain ? 52.0 : 39.0, duration = (width + sceneWidth + 50) / speed, period = E.Mode == Mode.Rain ? 95 : Math.Max(78, duration + 16);
-        double? eventTime = E.Clock.Age(E.Mode == Mode.Rain ? 7 : 9, period, duration, E.Clock.Vehicle);
         // Starts fully off-screen to the left.
-        if (eventTime is double seconds) { double x = -sceneWidth - 15 + seconds * speed; if (E.Mode == Mode.Rain) Art.Boat(c, x + 34, ground - (E.Reservoirs.TryGetValue(-1, out var sea) ? sea.Depth : 0) + 2 + Math.Sin(t * 1.3) * .8); else Props.Mower(c, x, ground, t, E.Mode == Mode.Fall); }
+        if (E.Clock.Age(E.Mode == Mode.Rain ? 7 : 9, period, duration, E.Clock.Vehicle) is double seconds) { double x = -sceneWidth - 15 + seconds * speed; if (E.Mode == Mode.Rain) Art.Boat(c, x + 34, ground - (E.Reservoirs.TryGetValue(-1, out var sea) ? sea.Depth : 0) + 2 + Math.Sin(t * 1.3) * .8); else Props.Mower(c, x, ground, t, E.Mode == Mode.Fall); }
     }
     static string[] LoadQuotes()
     {
@@ -353,7 +352,7 @@ public sealed class SceneCanvas : FrameworkElement
                 { if (shock < 2.1) { c.PushOpacity(1 - shock / 2.1); Art.Sprite(c, "spirit", new(x - 6, ground - 16 - shock * 16 - 11, 12, 11)); c.Pop(); } continue; }
                 double sway = k == 2 ? 0 : Math.Sin(t * 7 + k * 2); Art.Body(c, kind, Mode.Rain, x, ground, -Math.Abs(sway) * .7, sway * .025, sway);
                 if (k == 2) { Art.PixelLine(c, x + 12, ground - 15, x + 39, ground - 32, 0xb5af80); Art.PixelLine(c, x + 39, ground - 32, x + 42, ground + 12, 0xb1c7be); Art.Box(c, x + 41, ground + 10, 3, 2, 0xe8d5a4); Art.Box(c, x + 41, ground + 12, 3, 2, 0xba6e55); }
-                else { Art.PixelLine(c, x + 11, ground - 15, x + 11, ground - 39, 0xc7c7a8); for (int oak = 0; oak < 8; oak++) { double w = 12 - oak; Art.Box(c, x + 11 - w, ground - 35 - oak, w * 2, 1, (uint)(k == 0 ? 0x5e8d91 : 0xd2ba64)); } Art.PixelLine(c, x + 11, ground - 43, x + 4, ground - 35, 0xaac1ac); if (k == 0) Dog(c, x + 29, ground, t); }
+                else { Art.PixelLine(c, x + 11, ground - 15, x + 11, ground - 39, 0xc7c7a8); for (int row = 0; row < 8; row++) { double w = 12 - row; Art.Box(c, x + 11 - w, ground - 35 - row, w * 2, 1, (uint)(k == 0 ? 0x5e8d91 : 0xd2ba64)); } Art.PixelLine(c, x + 11, ground - 43, x + 4, ground - 35, 0xaac1ac); if (k == 0) Dog(c, x + 29, ground, t); }
             }
             return;
         }
@@ -388,21 +387,21 @@ public sealed class SceneCanvas : FrameworkElement
         c.PushTransform(new TranslateTransform(12, ground - 12)); c.PushTransform(new ScaleTransform(figureScale, figureScale));
         for (int k = 0; k < 4; k++)
         {
-            bool lift = k == donor && localTime is >= .21 and < .55, carry = k == donor && localTime is >= .55 and < .82, catch_ = k == receiver && localTime is >= 1.14 and < 1.59;
-            double phase2 = t * (1.48 + k * .13) + k * 1.27, stride = Math.Abs(Math.Cos(phase2)), step = Math.Sin(t * 10.4 + k * 1.71) * stride;
+            bool lift = k == donor && localTime is >= .21 and < .55, carry = k == donor && localTime is >= .55 and < .82, catching = k == receiver && localTime is >= 1.14 and < 1.59;
+            double walkPhase = t * (1.48 + k * .13) + k * 1.27, stride = Math.Abs(Math.Cos(walkPhase)), step = Math.Sin(t * 10.4 + k * 1.71) * stride;
             double direction = k < 2 ? 1.0 : -1; double lean = lift ? -direction * Math.Sin((localTime - .21) / .34 * Math.PI / 2) * .23 : carry ? direction * (.82 - localTime) * .78 : step * .045;
-            Art.Body(c, k, Mode.Winter, snowX[k], 0, catch_ ? 3.3 : -Math.Abs(step) * 1.35, lean, step);
+            Art.Body(c, k, Mode.Winter, snowX[k], 0, catching ? 3.3 : -Math.Abs(step) * 1.35, lean, step);
         }
         // The ball flies from .55 to 1.29 s, peaking 29 px up, then bursts until 1.58 s.
         if (localTime is >= .55 and < 1.29) { double u = (localTime - .55) / .74; double x = snowX[donor] + (snowX[receiver] - snowX[donor]) * u, y = -13 - Math.Sin(u * Math.PI) * 29; Art.Oval(c, x - 1.8, y - 1.8, 3.6, 3.6, 0xeff8ff, 1); }
         else if (localTime is >= 1.29 and < 1.58) { double u = (localTime - 1.29) / .29; for (int i = 0; i < 7; i++) { double angle = i * Math.PI * 2 / 7, radius = 1 + u * 13; Art.Oval(c, snowX[receiver] + Math.Cos(angle) * radius, -13 + Math.Sin(angle) * radius, 1.9, 1.9, 0xe1f2ff, 1 - u); } }
         c.Pop(); c.Pop();
-        if (E.Clock.Age(900, 900, 15, E.Clock.Feature) is { } parcel)
+        if (E.Clock.Age(900, 900, 15, E.Clock.Feature) is { } age)
         {
             // 138/947 keeps the sleigh sprite's aspect. Its width is 25 % of the screen, clamped
             // to 216..409.
             double size = Math.Min(409, Math.Max(216, width * .25)), height = size * 138 / 947, travel = width + size + 28;
-            double age = parcel, x = width + 12 - travel * age / 10.2, sleighY = E.Height * .72 + Math.Sin(age * 1.6) * 13 + Math.Sin(age * 4.5) * 2.3;
+            double x = width + 12 - travel * age / 10.2, sleighY = E.Height * .72 + Math.Sin(age * 1.6) * 13 + Math.Sin(age * 4.5) * 2.3;
             if (age <= 10.2) Art.Sprite(c, "Sleigh", new Rect(x, ground - height - sleighY, size, height));
             double[] releases = [2.35, 3.62, 4.98, 6.18, 7.45];
             for (int i = 0; i < releases.Length; i++)
@@ -427,7 +426,7 @@ public sealed class SceneCanvas : FrameworkElement
     void DrawSnowplow(DrawingContext c, double ground, double width)
     {
         // Time to cross at 86 px/s, including the sprite width and a margin.
-        double scale = SnowplowPose.WidthFor(width); double traversal = (width + scale + 94) / 86;
+        double plowWidth = SnowplowPose.WidthFor(width); double traversal = (width + plowWidth + 94) / 86;
         if (E.Clock.Age(5, 72, traversal, E.Clock.Vehicle) is not { } travel) return;
         var pose = SnowplowPose.At(travel, width, ground);
         foreach (double unit in new double[] { 163, 453, 712 }) { var p = pose.WheelCenter(unit); c.DrawEllipse(Art.Color(0x304454, .19), null, new(p.X, ground + .2), pose.WheelRadius * .82, .4); }
