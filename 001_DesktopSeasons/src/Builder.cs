@@ -192,8 +192,8 @@ public sealed class SnowmanBuilder
         }
         foreach (var p in Fragments)
         {
-            // Fragments fall with weaker gravity than balls.
-            p.Velocity = new Vector(p.Velocity.X, p.Velocity.Y + 388.59999999999997 * dt);
+            // Fragments fall with 58% of the balls' gravity.
+            p.Velocity = new Vector(p.Velocity.X, p.Velocity.Y + 670 * .58 * dt);
             p.Center += p.Velocity * dt;
             if (p.Center.Y >= Ground - p.Radius)
             {

@@ -20,7 +20,7 @@ public static class DesktopIcons
             if (!busy && Environment.TickCount64 - last > 1600)
             {
                 busy = true; last = Environment.TickCount64;
-                System.Threading.Tasks.Task.Run(Read).ContinueWith(t =>
+                Task.Run(Read).ContinueWith(t =>
                 {
                     lock (gate) { if (t.IsCompletedSuccessfully) cache = t.Result; busy = false; }
                 });

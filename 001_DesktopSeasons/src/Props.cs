@@ -73,7 +73,7 @@ public static class Props {
           }
         }
       }
-      ((Freezable)drawing).Freeze();
+      drawing.Freeze();
       patios[key] = drawing;
     }
     // Rounded offsets keep whole-pixel boxes crisp.
