@@ -24,8 +24,7 @@ public sealed class SceneClock
     private double? previousBlade;
 
     /// <summary>
-    /// True after the completed Winter pass. False only before that interval
-    /// or after taskbar, Escape, provider reselection, or mode-origin reset.
+    /// Set when the Summer house is clicked away; Reset and a scene preview clear it.
     /// </summary>
     public bool HouseDismissed;
 
@@ -63,7 +62,7 @@ public sealed class SceneClock
         return age < duration ? age : null;
     }
 
-    /// <summary>Evaluates exactly one snowplow/one 15-pane Summer mower origin.</summary>
+    /// <summary>Mows where the Winter snowplow's or the Fall and Summer mower's blade passed.</summary>
     public void Mow(Engine e)
     {
         var winter = e.Mode == Mode.Winter;
