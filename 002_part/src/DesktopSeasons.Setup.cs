@@ -125,11 +125,11 @@ internal static class Setup {
                     try { if (!process.WaitForExit(6000)) throw new IOException("Please quit Desktop Seasons and click Install again."); } finally { process.Dispose(); }
                 }
             }
-            string version = Path.GetDirectoryName(AppPath);
+            string versionFolder = Path.GetDirectoryName(AppPath);
             // A folder already holding this version is renamed with a millisecond timestamp, so
             // repeated reinstalls of the same version never collide.
-            if (Directory.Exists(version)) Directory.Move(version, version + ".backup-" + DateTime.Now.ToString("yyyyMMddHHmmssfff"));
-            Directory.Move(staging, version);
+            if (Directory.Exists(versionFolder)) Directory.Move(versionFolder, versionFolder + ".backup-" + DateTime.Now.ToString("yyyyMMddHHmmssfff"));
+            Directory.Move(staging, versionFolder);
             Directory.CreateDirectory(Data);
             // Preferences keeps every other saved key. Only GrassOnIcons is overwritten.
             Dictionary<string, object> settings = Preferences();
@@ -150,7 +150,7 @@ internal static class Setup {
                 key.SetValue("UninstallString", "\"" + Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe") + "\" -NoProfile -ExecutionPolicy Bypass -File \"" + Path.Combine(Root, "Uninstall.ps1") + "\"");
                 key.SetValue("NoModify", 1); key.SetValue("NoRepair", 1);
                 // EstimatedSize is in kilobytes. For example, 5,242,880 bytes / 1024 = 5120.
-                key.SetValue("EstimatedSize", (int)(new DirectoryInfo(version).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) / 1024));
+                key.SetValue("EstimatedSize", (int)(new DirectoryInfo(versionFolder).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) / 1024));
             }
             File.WriteAllText(Path.Combine(Root, "installed-version.txt"), Version);
             progress("Installed. Your desktop is ready for all four seasons.");
@@ -164,14 +164,14 @@ internal static class Setup {
         // WScript.Shell is late-bound through COM. Both objects are released at the end so no COM
         // references linger.
         object shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-        object link = shell.GetType().InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] {path});
-        link.GetType().InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, link, new object[] {target});
-        link.GetType().InvokeMember("Arguments", System.Reflection.BindingFlags.SetProperty, null, link, new object[] {arguments});
-        link.GetType().InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, link, new object[] {working});
-        link.GetType().InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, link, new object[] {"Winter, rain, fall and summer on your desktop"});
-        shell.GetType().InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, link, new object[0]);
-        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);
-        System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
+        object link = shell.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] {path});
+        link.GetType().InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] {target});
+        link.GetType().InvokeMember("Arguments", BindingFlags.SetProperty, null, link, new object[] {arguments});
+        link.GetType().InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] {working});
+        link.GetType().InvokeMember("Description", BindingFlags.SetProperty, null, link, new object[] {"Winter, rain, fall and summer on your desktop"});
+        shell.GetType().InvokeMember("Save", BindingFlags.InvokeMethod, null, link, new object[0]);
+        Marshal.FinalReleaseComObject(link);
+        Marshal.FinalReleaseComObject(shell);
     }
     private static void WriteUninstaller() {
         using (Stream source = Assembly.GetExecutingAssembly().GetManifestResourceStream("Uninstall.ps1"))
