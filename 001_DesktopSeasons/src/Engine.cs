@@ -143,9 +143,8 @@ public sealed class Engine {
                     // resampled so it stretches with the width.
                     var count = Math.Clamp((int)Math.Ceiling(surface.Width / 14) + 1, 3, 320);
                     if (count != reservoir.Snow.Length) {
-                        var moved = Enumerable.Range(0, count)
+                        reservoir.Snow = Enumerable.Range(0, count)
                             .Select(i => reservoir.At(i / (double)(count - 1))).ToArray();
-                        reservoir.Snow = moved;
                     }
                 } else if (Mode != Mode.Summer) {
                     reservoir.Motion += motion;

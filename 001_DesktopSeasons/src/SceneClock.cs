@@ -67,7 +67,7 @@ public sealed class SceneClock
     {
         var winter = e.Mode == Mode.Winter;
         // The Winter blade width is 11.5% of the screen, clamped to 86-124 px.
-        var width = winter ? Math.Min(124d, Math.Max(86d, e.Width * 0.115)) : e.Mode == Mode.Rain ? 168d : 96d;
+        var width = winter ? SnowplowPose.WidthFor(e.Width) : e.Mode == Mode.Rain ? 168d : 96d;
         var speed = winter ? 86d : e.Mode == Mode.Rain ? 52d : 39d;
         // This is the time needed to cross the screen plus the vehicle and a margin. At a width of
         // 1920 in Winter, (1920+124+94)/86 is about 24.9 s.
